@@ -23,7 +23,7 @@ internal sealed class App
     public const string PortsStandardSavedMessage = "The standard ports are saved. The next Play uses them.";
     public const string PortsUnchangedMessage = "These ports are already the ones in use. Nothing was changed.";
 
-    public App(IHost host, Options opt, Action<string> echo)
+    public App(IHost host, Options opt, Action<string>? echo = null)
     {
         Host = host;
         Opt = opt;
@@ -85,7 +85,8 @@ internal sealed class App
     {
         // The trailing separator keeps "C:\Game" from matching "C:\GameData"; case is ignored as
         // in Windows paths.
-        bool Under(string? root) => root is not null && path is not null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        char sep = Path.DirectorySeparatorChar;
+        bool Under(string? root) => root is not null && path is not null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
         try { return Under(Paths.GameLinkData) || Under(f.GamePluginsDir) || Under(f.GameLinkDir); }
         catch (Exception e) when (e is ArgumentException or System.NotSupportedException or PathTooLongException) { return true; }
     }

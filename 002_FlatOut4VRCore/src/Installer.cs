@@ -492,20 +492,21 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // The added backslash stops C:\Foo from matching C:\FooBar. A root that is null matches
         // nothing. Any other path loses its colon: C:\Games\a.cfg becomes C\Games\a.cfg.
         var full = Path.GetFullPath(path);
+        char sep = Path.DirectorySeparatorChar;
 
         string? Under(string? root, string label)
         {
             if (root is null ||
-                !full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+                !full.StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
                 return null;
-            return Path.Combine(label, full[(Path.GetFullPath(root).TrimEnd('\\').Length + 1)..]);
+            return Path.Combine(label, full[(Path.GetFullPath(root).TrimEnd(sep).Length + 1)..]);
         }
 
         return Under(paths.AppData, "APPDATA")
             ?? Under(paths.LocalAppData, "LOCALAPPDATA")
             ?? Under(gamePlugins, "GameLink-Gameplugins")
             ?? Under(gameDir, "FlatOut4VR")
-            ?? full.Replace(":", "").TrimStart('\\');
+            ?? full.Replace(":", "").TrimStart(sep);
     }
 
     private (string ToPath, string Sha) BackupCopy(string path, string why)

@@ -20,7 +20,7 @@ static class Program
         // Checks the raw arguments, so CLI modes still attach to the parent console (-1) even when
         // parsing fails and the error below can be seen. The result is ignored.
         if (Array.Exists(args, a => a.Equals("--dry-run", StringComparison.OrdinalIgnoreCase) || a.Equals("--root", StringComparison.OrdinalIgnoreCase)))
-            try { AttachConsole(-1); } catch (DllNotFoundException) { } // best-effort, for CLI modes only
+            try { AttachConsole(-1); } catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { } // best-effort, for CLI modes only
         if (opt == null) { Console.Error.WriteLine(err); return 91; }
 
         IHost host;

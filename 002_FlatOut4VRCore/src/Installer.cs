@@ -512,6 +512,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     private (string ToPath, string Sha) BackupCopy(string path, string why)
     {
         var dest = Path.Combine(BackupDirNow(), "files", BackupRel(path));
+        EnsureDir(Path.GetDirectoryName(dest)!);
         var bytes = host.ReadAllBytes(path);
         host.WriteAllBytesDurable(dest, bytes);
         var sha = Hash.Sha256(bytes);

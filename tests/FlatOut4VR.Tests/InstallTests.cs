@@ -94,4 +94,21 @@ public class InstallTests
         Assert.Contains("MESSAGE: Updated to v1.0.0.", r.Out);
         Assert.Equal("1.0.0", (string?)JsonNode.Parse(File.ReadAllText(file))!["BundleVersion"]);
     }
+
+    [Fact]
+    public void AFileWindowsWillNotLetBeChangedStopsTheInstallAndStaysAsItWas()
+    {
+        using var pc = Pc.Sample();
+        var ini = pc.Path_("Users/pilot/AppData/Local/OpenXR-MotionCompensation/FlatOut 4 VR.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
+        File.WriteAllText(ini, "[startup]\n");
+        File.SetAttributes(ini, FileAttributes.ReadOnly);
+
+        var r = pc.Run("--yes", "--net-dir", pc.NetDir);
+
+        Assert.True(r.Code == 6, r.Out);
+        Assert.Contains("if the file is set to read-only, clear that", r.Out);
+        Assert.Equal("[startup]\n", File.ReadAllText(ini));
+        Assert.False(File.Exists(ini + ".evrovo-tmp"));
+    }
 }

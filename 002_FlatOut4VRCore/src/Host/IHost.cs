@@ -41,7 +41,7 @@ internal interface IHost
     void SetAttributes(string path, FileAttributes attributes);
     /// <summary>Clears the read-only mark.</summary>
     void MakeWritable(string path);
-    /// <summary>Deletes a file, its folder and that folder's parent (each when given, folders when empty) once this process has ended.</summary>
+    /// <summary>Once this process has ended, deletes a file, a folder with what is left in it, and that folder's parent when empty (each when given).</summary>
     void DeleteAfterExit(string file, string? folder, string? parent);
 
     // The registry: hive is "HKLM" or "HKCU". A missing key or value gives null.

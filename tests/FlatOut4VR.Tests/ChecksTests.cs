@@ -22,14 +22,18 @@ public class ChecksTests
     private static bool HasPlugin(JsonObject plan) => plan["files"]!.AsArray().Any(f => (string?)f!["rel"] == Plugin);
 
     [Fact]
-    public void TheSamplePcGivesEachRowItsStatus()
+    public void ADryRunGivesEachRowItsStatusAndChangesNothing()
     {
         using var pc = Pc.Sample();
+        var before = pc.Tree();
         var (output, plan) = DryRun(pc);
+        Assert.Contains("PLAN: ", output);
+        Assert.Contains("LICENSE: ", output);
+        Assert.Equal(before, pc.Tree());
         foreach (var row in new[]
                  {
-                     "Steam: OK - " + pc.Path_("Program Files (x86)/Steam"),
-                     "FlatOut 4: Total Insanity VR: OK - " + pc.Path_("Program Files (x86)/Steam/steamapps/common/Project Fox"),
+                     "Steam: OK - " + pc.PathOf("Program Files (x86)/Steam"),
+                     "FlatOut 4: Total Insanity VR: OK - " + pc.PathOf("Program Files (x86)/Steam/steamapps/common/Project Fox"),
                      "YawVR GameLink: OK - ", "GameLink beta branch: OK - ",
                      "SimHub: OK - found (version 9.6.6)", "Sim Racing Studio: OK - found (version 2.30.0)",
                      "VR runtime: OK - SteamVR", "OpenXR-MotionCompensation: Needed - will be installed",
@@ -50,7 +54,7 @@ public class ChecksTests
         switch (piece)
         {
             case "no steam": pc.Edit(j => j["registry"]!.AsObject().Remove(@"HKCU\Software\Valve\Steam")); break;
-            case "off beta": File.WriteAllText(pc.Path_(Acf), File.ReadAllText(pc.Path_(Acf)).Replace("\"beta\"", "\"\"")); break;
+            case "off beta": File.WriteAllText(pc.PathOf(Acf), File.ReadAllText(pc.PathOf(Acf)).Replace("\"beta\"", "\"\"")); break;
             default: pc.Edit(j => j["env"]![Bundle.OxrmcDisableEnv] = "1"); break;
         }
         var (output, plan) = DryRun(pc);
@@ -82,8 +86,8 @@ public class ChecksTests
     {
         // Steam writes the library paths with escaped backslashes; the game's manifest and folder sit there alone.
         using var pc = Pc.Sample();
-        var steamApps = pc.Path_("Program Files (x86)/Steam/steamapps");
-        var lib = pc.Path_("SteamLibrary");
+        var steamApps = pc.PathOf("Program Files (x86)/Steam/steamapps");
+        var lib = pc.PathOf("SteamLibrary");
         Directory.CreateDirectory(Path.Combine(lib, "steamapps", "common"));
         var acf = "appmanifest_" + Bundle.GameAppId + ".acf";
         File.Move(Path.Combine(steamApps, acf), Path.Combine(lib, "steamapps", acf));

@@ -7,7 +7,7 @@ namespace FlatOut4VR.Tests;
 public class ChoiceTests
 {
     private static JsonObject State(Pc pc) =>
-        JsonNode.Parse(File.ReadAllText(pc.Path_("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/state.json")))!.AsObject();
+        JsonNode.Parse(File.ReadAllText(pc.PathOf("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/state.json")))!.AsObject();
 
     [Fact]
     public void SelectSavesTheChoiceThatTheNextPlayUses()
@@ -44,7 +44,7 @@ public class ChoiceTests
     public void ANewerRecordStopsEveryJobButUninstall()
     {
         using var pc = Pc.Installed();
-        var file = pc.Path_("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/state.json");
+        var file = pc.PathOf("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/state.json");
         var st = State(pc);
         st["BundleVersion"] = "9.0.0";
         File.WriteAllText(file, st.ToJsonString());

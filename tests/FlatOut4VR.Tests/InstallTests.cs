@@ -15,7 +15,7 @@ public class InstallTests
     public void InstallPutsThePackageInPlaceAndRecordsIt()
     {
         using var pc = Pc.Sample();
-        File.WriteAllText(pc.Path_(Plugin), "an older plugin");
+        File.WriteAllText(pc.PathOf(Plugin), "an older plugin");
         var r = pc.Run("--yes", "--net-dir", pc.NetDir);
         Assert.True(r.Code == 0, r.Out);
 
@@ -39,18 +39,14 @@ public class InstallTests
         Assert.True(old.ExistedBefore);
         Assert.Equal("an older plugin", File.ReadAllText(old.OriginalBackup!));
         var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(st.Backups.Single(), "manifest.json")))!.AsArray();
-        Assert.Equal(pc.Path_(Plugin), (string?)manifest.Single()!["original"]);
+        Assert.Equal(pc.PathOf(Plugin), (string?)manifest.Single()!["original"]);
     }
 
     [Fact]
-    public void ADryRunAndEveryRefusedInstallLeaveThePcAsItWas()
+    public void EveryRefusedInstallLeavesThePcAsItWas()
     {
         using var pc = Pc.Sample();
         var before = pc.Tree();
-        var dry = pc.Run("--dry-run");
-        Assert.Equal(0, dry.Code);
-        foreach (var kind in new[] { "CHECK: Steam: OK", "PLAN: ", "LICENSE: ", "PLANJSON: " }) Assert.Contains(kind, dry.Out);
-
         var r = pc.Run("--net-dir", pc.NetDir);
         Assert.Equal(3, r.Code);
         Assert.Contains("consent needed", r.Out);
@@ -68,16 +64,16 @@ public class InstallTests
     public void RepairPutsBackThePackageAndKeepsTheTuningUntilReset()
     {
         using var pc = Pc.Installed();
-        File.WriteAllText(pc.Path_(Plugin), "changed");
-        File.WriteAllText(pc.Path_(Tuning), "surge_ms = 50");
+        File.WriteAllText(pc.PathOf(Plugin), "changed");
+        File.WriteAllText(pc.PathOf(Tuning), "surge_ms = 50");
         var r = pc.Run("--repair", "--yes");
         Assert.True(r.Code == 0, r.Out);
         Assert.Contains("Keep your own changes to flatout4-tuning.cfg", r.Out);
-        Assert.Equal(Payload.Embedded().Get(Bundle.GameLinkPluginRel)!.Sha256, Pc.Sha(File.ReadAllBytes(pc.Path_(Plugin))));
-        Assert.Equal("surge_ms = 50", File.ReadAllText(pc.Path_(Tuning)));
+        Assert.Equal(Payload.Embedded().Get(Bundle.GameLinkPluginRel)!.Sha256, Pc.Sha(File.ReadAllBytes(pc.PathOf(Plugin))));
+        Assert.Equal("surge_ms = 50", File.ReadAllText(pc.PathOf(Tuning)));
 
         Assert.Equal(0, pc.Run("--repair", "--yes", "--reset-tuned").Code);
-        Assert.Equal(Payload.Embedded().Get(Bundle.BridgeTuningRel)!.Sha256, Pc.Sha(File.ReadAllBytes(pc.Path_(Tuning))));
+        Assert.Equal(Payload.Embedded().Get(Bundle.BridgeTuningRel)!.Sha256, Pc.Sha(File.ReadAllBytes(pc.PathOf(Tuning))));
         Assert.Contains("Everything is already in place. Nothing was changed.", pc.Run("--repair").Out);
     }
 
@@ -85,7 +81,7 @@ public class InstallTests
     public void AnOlderRecordUpdates()
     {
         using var pc = Pc.Installed();
-        var file = pc.Path_(InstallDir + "/state.json");
+        var file = pc.PathOf(InstallDir + "/state.json");
         var st = JsonNode.Parse(File.ReadAllText(file))!;
         st["BundleVersion"] = "0.9.0";
         File.WriteAllText(file, st.ToJsonString());
@@ -99,7 +95,7 @@ public class InstallTests
     public void AFileWindowsWillNotLetBeChangedStopsTheInstallAndStaysAsItWas()
     {
         using var pc = Pc.Sample();
-        var ini = pc.Path_("Users/pilot/AppData/Local/OpenXR-MotionCompensation/FlatOut 4 VR.ini");
+        var ini = pc.PathOf("Users/pilot/AppData/Local/OpenXR-MotionCompensation/FlatOut 4 VR.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(ini)!);
         File.WriteAllText(ini, "[startup]\n");
         File.SetAttributes(ini, FileAttributes.ReadOnly);

@@ -86,7 +86,7 @@ internal sealed class Pc : IDisposable
         File.WriteAllText(PcJson, j.ToJsonString());
     }
 
-    public string Path_(string rel) => Path.Combine(Root, rel);
+    public string PathOf(string rel) => Path.Combine(Root, rel);
 
     /// <summary>Every file under the root (but pc.json) by its relative path, with its SHA-256.</summary>
     public Dictionary<string, string> Tree() =>

@@ -59,7 +59,7 @@ public class PlayTests
         Assert.Contains("Game closed. GameLink is still running; it parks your chair.", r.Out);
         Assert.True(Running(pc, Bundle.GameLinkProcess));
 
-        var plugin = Directory.GetFiles(pc.Path_("Program Files (x86)/Steam/steamapps/common/YawVR GameLink"), "FlatOut4Plugin.dll", SearchOption.AllDirectories).Single();
+        var plugin = Directory.GetFiles(pc.PathOf("Program Files (x86)/Steam/steamapps/common/YawVR GameLink"), "FlatOut4Plugin.dll", SearchOption.AllDirectories).Single();
         File.AppendAllText(plugin, "x");
         r = pc.Run("--play", "--yes");
         Assert.Equal(2, r.Code);

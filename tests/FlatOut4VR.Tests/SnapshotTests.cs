@@ -4,7 +4,7 @@ namespace FlatOut4VR.Tests;
 public sealed class SnapshotTests
 {
     [Fact]
-    public void It_draws_one_png_per_page_before_and_after_an_install()
+    public void ItDrawsOnePngPerPageBeforeAndAfterAnInstall()
     {
         using var pc = Pc.Sample();
         var shots = Path.Combine(pc.Dir, "shots");

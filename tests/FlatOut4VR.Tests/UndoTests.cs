@@ -13,7 +13,7 @@ public sealed class UndoTests
     {
         var host = new SandboxHost(pc.Root, null);
         var paths = Paths.From(host);
-        var target = pc.Path_(Settings);
+        var target = pc.PathOf(Settings);
         var run = Path.Combine(paths.Backups, "run");
         host.CreateDir(paths.Install);
         var j = TxJournal.Begin(host, paths, new Log(host, null),
@@ -34,10 +34,10 @@ public sealed class UndoTests
     }
 
     [Fact]
-    public void Recover_puts_a_stopped_run_back_byte_for_byte_with_its_marks()
+    public void RecoverPutsAStoppedRunBackByteForByteWithItsMarks()
     {
         using var pc = Pc.Sample();
-        File.SetAttributes(pc.Path_(Settings), FileAttributes.ReadOnly);
+        File.SetAttributes(pc.PathOf(Settings), FileAttributes.ReadOnly);
         var before = pc.Tree();
         var target = StopMidway(pc, loseBackup: false);
 
@@ -50,7 +50,7 @@ public sealed class UndoTests
     }
 
     [Fact]
-    public void A_step_that_cannot_go_back_gives_6_with_the_item_and_the_advice()
+    public void AStepThatCannotGoBackGives6WithTheItemAndTheAdvice()
     {
         using var pc = Pc.Sample();
         var target = StopMidway(pc, loseBackup: true);
@@ -60,15 +60,15 @@ public sealed class UndoTests
         Assert.True(r.Code == 6, r.Out);
         Assert.Contains(target + " (its saved copy", r.Out);
         Assert.Contains("run this program again", r.Out);
-        Assert.True(File.Exists(pc.Path_("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/journal.json")));
+        Assert.True(File.Exists(pc.PathOf("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/journal.json")));
     }
 
     [Fact]
-    public void An_unreadable_journal_gives_6_and_changes_nothing()
+    public void AnUnreadableJournalGives6AndChangesNothing()
     {
         using var pc = Pc.Sample();
         StopMidway(pc, loseBackup: false);
-        File.WriteAllText(pc.Path_("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/journal.json"), "{\"Header\": {\"Job\"");
+        File.WriteAllText(pc.PathOf("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/journal.json"), "{\"Header\": {\"Job\"");
         var before = pc.Tree();
 
         var r = pc.Run("--recover");

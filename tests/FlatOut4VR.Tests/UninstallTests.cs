@@ -10,8 +10,8 @@ public sealed class UninstallTests
     private static (Pc Pc, Dictionary<string, string> Before) InstalledOverOldFiles()
     {
         var pc = Pc.Sample();
-        File.WriteAllText(pc.Path_("Program Files (x86)/Steam/steamapps/common/YawVR GameLink/Gameplugins/FlatOut4Plugin.dll"), "an older plugin");
-        File.WriteAllText(pc.Path_("Users/pilot/Desktop/FlatOut 4 VR Motion.lnk"), "the pilot's own shortcut");
+        File.WriteAllText(pc.PathOf("Program Files (x86)/Steam/steamapps/common/YawVR GameLink/Gameplugins/FlatOut4Plugin.dll"), "an older plugin");
+        File.WriteAllText(pc.PathOf("Users/pilot/Desktop/FlatOut 4 VR Motion.lnk"), "the pilot's own shortcut");
         var before = pc.Tree();
         var r = pc.Run("--yes", "--net-dir", pc.NetDir);
         Assert.True(r.Code == 0, r.Out);
@@ -19,37 +19,37 @@ public sealed class UninstallTests
     }
 
     [Fact]
-    public void Without_yes_it_shows_the_plan_and_stops_at_consent()
+    public void WithoutYesItShowsThePlanAndStopsAtConsent()
     {
         var (pc, _) = InstalledOverOldFiles();
-        using var _pc = pc;
+        using var _ = pc;
 
         var r = pc.Run("--uninstall");
 
         Assert.True(r.Code == 3, r.Out);
         Assert.Contains("PLAN: Put back the FlatOut4Plugin.dll that was there before", r.Out);
-        Assert.True(File.Exists(pc.Path_(Install + "/state.json")));
+        Assert.True(File.Exists(pc.PathOf(Install + "/state.json")));
     }
 
     [Fact]
-    public void A_running_game_blocks_it()
+    public void ARunningGameBlocksIt()
     {
         var (pc, _) = InstalledOverOldFiles();
-        using var _pc = pc;
+        using var _ = pc;
         pc.Edit(j => j["processes"]!.AsArray().Add(new JsonObject { ["name"] = "Flatout", ["pid"] = 4100, ["window"] = true }));
 
         var r = pc.Run("--uninstall", "--yes");
 
         Assert.True(r.Code == 2, r.Out);
         Assert.Contains("BLOCKER: Please close FlatOut 4 VR.", r.Out);
-        Assert.True(File.Exists(pc.Path_(Install + "/state.json")));
+        Assert.True(File.Exists(pc.PathOf(Install + "/state.json")));
     }
 
     [Fact]
-    public void With_yes_the_PC_is_as_it_was_before_the_install()
+    public void WithYesThePCIsAsItWasBeforeTheInstall()
     {
         var (pc, before) = InstalledOverOldFiles();
-        using var _pc = pc;
+        using var _ = pc;
 
         var r = pc.RunExe("--uninstall", "--yes");
 
@@ -57,8 +57,8 @@ public sealed class UninstallTests
         Assert.Contains("FlatOut 4 VR + Motion was removed", r.Out);
         Assert.Contains("Windows Settings > Apps", r.Out);
         // The install folder goes once the process has ended.
-        for (var i = 0; i < 100 && Directory.Exists(pc.Path_(Install)); i++) Thread.Sleep(100);
-        Assert.False(Directory.Exists(pc.Path_("Users/pilot/AppData/Local/EVROVO")));
+        for (var i = 0; i < 100 && Directory.Exists(pc.PathOf(Install)); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(pc.PathOf("Users/pilot/AppData/Local/EVROVO")));
         // OpenXR-MotionCompensation stays; the game's own file in its folder does not.
         var after = pc.Tree().Where(kv => !kv.Key.Contains("OpenXR-MotionCompensation") || kv.Key.EndsWith("FlatOut 4 VR.ini"));
         Assert.Equal(before, after.ToDictionary(kv => kv.Key, kv => kv.Value));

@@ -54,12 +54,7 @@ internal sealed class MotionLink : IDisposable
     }
 
     /// <summary>Whether a program file lies in this package's bridge folder.</summary>
-    public static bool IsOurs(Paths paths, string? path)
-    {
-        if (path is null) return false;
-        var dir = Path.GetFullPath(paths.Bridge).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        return Path.GetFullPath(path).StartsWith(dir, StringComparison.OrdinalIgnoreCase);
-    }
+    public static bool IsOurs(Paths paths, string? path) => Paths.Under(path, paths.Bridge);
 
     /// <summary>
     /// Ends this package's bridges that run with no game (they send nothing), so their files can

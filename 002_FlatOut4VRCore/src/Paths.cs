@@ -58,6 +58,14 @@ internal sealed class Paths
     public string BridgeExe => Path.Combine(Bridge, Path.GetFileName("bridge/EVROVO-Telemetry-Bridge.exe"));
     public string GameLinkProfile => Path.Combine(GameLinkProfiles, "FlatOut 4 VR.yawprofile");
 
+    /// <summary>Whether path lies inside root (full paths, case ignored as in Windows paths).</summary>
+    public static bool Under(string? path, string? root)
+    {
+        if (path is null || root is null) return false;
+        char sep = Path.DirectorySeparatorChar;
+        return Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
+    }
+
     public static bool IsOxrmcForm(string rel) => rel == "oxrmc/own-tracker/FlatOut 4 VR.ini";
 
     /// <summary>Where one payload file belongs, or null if it should not land on disk.</summary>

@@ -161,10 +161,7 @@ internal sealed class TxJournal
     private void DropBackups(Paths paths)
     {
         var dir = Header.BackupDir;
-        char sep = Path.DirectorySeparatorChar;
-        if (!host.DirExists(dir) ||
-            !Path.GetFullPath(dir).StartsWith(Path.GetFullPath(paths.Backups).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase))
-            return;
+        if (!host.DirExists(dir) || !Paths.Under(dir, paths.Backups)) return;
         foreach (var f in host.ListFiles(dir, "*", true).ToList()) { host.MakeWritable(f); host.DeleteFile(f); }
         Undo.CleanEmpty(host, dir);
     }

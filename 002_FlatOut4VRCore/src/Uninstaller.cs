@@ -141,9 +141,7 @@ internal sealed class Uninstaller(IHost host, Paths paths, Log log, Payload payl
 
     private static bool Under(string? path, string? root)
     {
-        if (path is null || root is null) return false;
-        char sep = Path.DirectorySeparatorChar;
-        try { return Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase); }
+        try { return Paths.Under(path, root); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return true; }
     }
 }

@@ -1,15 +1,27 @@
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace FlatOut4VR.Ui;
 
-/// <summary>Windows' per-monitor DPI modes, which .NET Framework 4.8 sets in app.config rather than in code.</summary>
+/// <summary>Windows' DPI modes, as .NET names them; .NET Framework 4.8 has no call that takes them.</summary>
 internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
 
 internal static class HighDpiShim
 {
+    // Windows 10 1703 and later. The contexts -1 to -5 are the modes in HighDpiMode's order.
+    [DllImport("user32.dll")] private static extern bool SetProcessDpiAwarenessContext(IntPtr context);
+
     extension(Application)
     {
-        /// <summary>.NET Framework has no SetHighDpiMode: the mode is left to the manifest, and the call says it was not set.</summary>
-        public static bool SetHighDpiMode(HighDpiMode mode) => false;
+        /// <summary>
+        /// Sets this process's DPI awareness to the mode asked and says whether that worked: false
+        /// when Windows refuses it (the mode is set already) or has no such call (off Windows, or an
+        /// older Windows), and the window then opens as it is.
+        /// </summary>
+        public static bool SetHighDpiMode(HighDpiMode mode)
+        {
+            try { return SetProcessDpiAwarenessContext(new IntPtr(-1 - (int)mode)); }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return false; }
+        }
     }
 }

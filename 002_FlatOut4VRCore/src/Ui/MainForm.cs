@@ -46,6 +46,9 @@ internal sealed class MainForm : Form, IUi
         // the log and the exit code are the job's own.
         FormClosing += (_, e) => { cancelled = true; if (busy) { e.Cancel = true; Hide(); } };
         FormClosed += (_, _) => { app.Log.Write($"exit code {ExitCode}"); app.Log.Flush(app.Paths, mode); };
+        // --select, and --motion for the Play this window starts, are saved once it shows, as
+        // RunHeadless saves them; a snapshot shows no window and runs no job.
+        Shown += (_, _) => ChooseAsAsked();
         Open();
     }
 
@@ -230,6 +233,10 @@ internal sealed class MainForm : Form, IUi
         var go = Button("Uninstall", () =>
         {
             if (!Ask($"Remove {Bundle.Title} from this PC?", "Uninstall", "Cancel")) return;
+            // The game or GameLink may have started since the page opened: checked again, as
+            // RunHeadless checks just before the run, and a blocked page shows why.
+            facts = Locator.Gather(app.Host, app.Paths);
+            if (un.Blockers(facts, st!).Count > 0) { ShowUninstall(); ExitCode = 2; return; }
             Run("uninstall", () =>
             {
                 var r = un.Run(st!, facts, this);
@@ -240,6 +247,21 @@ internal sealed class MainForm : Form, IUi
         });
         go.Enabled = blockers.Count == 0;
         page.Controls.Add(Row(go, Button("Back", ShowPlay)));
+    }
+
+    /// <summary>
+    /// The program --select or --motion names, saved with App.Select as the choice box saves it (a
+    /// refusal shows App's message and its code), then the Play page with the choice in use.
+    /// </summary>
+    private void ChooseAsAsked()
+    {
+        var asked = MotionChoice.Parse(app.Opt.Select ?? app.Opt.Motion);
+        if (asked is null || Page != "play" || st is null) return;
+        // Saved once: a later Open shows the plain Play page, and the choice box's own choice stands.
+        app.Opt.Select = null;
+        app.Opt.Motion = "auto";
+        Finish(app.Select(st, facts, asked.Value));
+        ShowPlay();
     }
 
     /// <summary>The Play page's Repair goes to the check page in Repair mode.</summary>

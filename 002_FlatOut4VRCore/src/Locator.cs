@@ -111,7 +111,8 @@ internal static class Locator
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
     }
 
-    // An app is installed when a library holds its manifest; its folder is common/<installdir>.
+    // An app is installed when a library holds its manifest and Steam marks it fully installed
+    // (StateFlags 4, not while it downloads); its folder is common/<installdir>.
     private static (string? Dir, object? Manifest) FindApp(IHost host, List<string> libs, string appId)
     {
         foreach (var lib in libs)
@@ -119,7 +120,7 @@ internal static class Locator
             var acf = Path.Combine(lib, "steamapps", "appmanifest_" + appId + ".acf");
             if (!host.FileExists(acf)) continue;
             var m = Root(Vdf(Text(host, acf)));
-            if (Get(m, "installdir") is string dir && dir.Length > 0)
+            if (Get(m, "installdir") is string dir && dir.Length > 0 && int.TryParse(Get(m, "StateFlags") as string, out var flags) && (flags & 4) != 0)
                 return (Path.Combine(lib, "steamapps", "common", dir), m);
         }
         return (null, null);

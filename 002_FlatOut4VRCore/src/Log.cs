@@ -33,7 +33,8 @@ internal sealed class Log(IHost host, Action<string>? echo)
                 host.WriteAllBytesDurable(Path.Combine(paths.Logs,
                     host.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture) + "-" + mode + ".log"), text);
             }
-            if (ExtraFile is not null) host.WriteAllBytesDurable(Path.GetFullPath(ExtraFile), text);
+            // The caller's own file, written where asked (outside a sandbox's root too).
+            if (ExtraFile is not null) File.WriteAllBytes(Path.GetFullPath(ExtraFile), text);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { echo?.Invoke("the log could not be written: " + e.Message); }
     }

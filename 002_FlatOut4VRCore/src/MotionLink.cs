@@ -25,9 +25,9 @@ internal sealed class MotionLink : IDisposable
     public bool Idle { get { lock (gate) return !saidOther; } }
     public bool EasedToRest { get { lock (gate) return eased; } }
 
-    // The bridge says when the game is found and when it closed, so the lines alone tell; the clock
-    // is not needed.
-    public bool PacketsFlowing(DateTime now) { lock (gate) return flowing; }
+    // The bridge says when the game is found and when it closed, so its lines tell while it runs;
+    // one that ended without its closed line sends nothing. The clock is not needed.
+    public bool PacketsFlowing(DateTime now) { lock (gate) return flowing && !Child.HasExited; }
 
     /// <summary>Starts the bridge out of sight; throws when it cannot start.</summary>
     public static MotionLink Start(IHost host, Log log, string exe, string folder, IDictionary<string, string>? env, bool simHub, MotionPorts ports)
@@ -76,9 +76,11 @@ internal sealed class MotionLink : IDisposable
         }
     }
 
-    // Stops reading; the bridge itself runs on and closes by itself when the game closes.
+    // Stops reading and lets go of the process handle; the bridge itself runs on and closes by
+    // itself when the game closes.
     public void Dispose()
     {
         lock (gate) reading = false;
+        Child.Dispose();
     }
 }

@@ -7,6 +7,7 @@ namespace FlatOut4VR.Tests;
 public class ChecksTests
 {
     private const string Acf = "Program Files (x86)/Steam/steamapps/appmanifest_" + Bundle.GameLinkAppId + ".acf";
+    private const string GameAcf = "Program Files (x86)/Steam/steamapps/appmanifest_" + Bundle.GameAppId + ".acf";
     private const string Plugin = "gamelink/Gameplugins/FlatOut4Plugin.dll";
 
     private static (string Out, JsonObject Plan) DryRun(Pc pc)
@@ -47,6 +48,7 @@ public class ChecksTests
     [Theory]
     [InlineData("no steam")]
     [InlineData("off beta")]
+    [InlineData("game downloading")]
     [InlineData("oxrmc off by env")]
     public void OnePieceChangedChangesItsRowAndThePlan(string piece)
     {
@@ -55,6 +57,7 @@ public class ChecksTests
         {
             case "no steam": pc.Edit(j => j["registry"]!.AsObject().Remove(@"HKCU\Software\Valve\Steam")); break;
             case "off beta": File.WriteAllText(pc.PathOf(Acf), File.ReadAllText(pc.PathOf(Acf)).Replace("\"beta\"", "\"\"")); break;
+            case "game downloading": File.WriteAllText(pc.PathOf(GameAcf), File.ReadAllText(pc.PathOf(GameAcf)).Replace("\"4\"", "\"1026\"")); break;
             default: pc.Edit(j => j["env"]![Bundle.OxrmcDisableEnv] = "1"); break;
         }
         var (output, plan) = DryRun(pc);
@@ -72,6 +75,10 @@ public class ChecksTests
                 Assert.False((bool)plan["blocked"]!);
                 Assert.False((bool)plan["gameLinkPieces"]!);
                 Assert.False(HasPlugin(plan));
+                break;
+            case "game downloading":
+                Assert.Contains("CHECK: FlatOut 4: Total Insanity VR: Action needed - Not installed in Steam.", output);
+                Assert.True((bool)plan["blocked"]!);
                 break;
             default:
                 Assert.Contains("CHECK: OpenXR-MotionCompensation: Action needed - It is switched off by the Windows setting", output);

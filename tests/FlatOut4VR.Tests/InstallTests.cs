@@ -16,8 +16,11 @@ public class InstallTests
     {
         using var pc = Pc.Sample();
         File.WriteAllText(pc.PathOf(Plugin), "an older plugin");
-        var r = pc.Run("--yes", "--net-dir", pc.NetDir);
+        // --log names the caller's own file, here outside the root.
+        var log = Path.Combine(pc.Dir, "install.log");
+        var r = pc.Run("--yes", "--net-dir", pc.NetDir, "--log", log);
         Assert.True(r.Code == 0, r.Out);
+        Assert.EndsWith("exit code 0", File.ReadAllText(log).TrimEnd());
 
         var host = new SandboxHost(pc.Root, null);
         var paths = Paths.From(host);

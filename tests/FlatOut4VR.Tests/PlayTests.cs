@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -36,6 +37,24 @@ public class PlayTests
         Assert.Contains("LIGHTS: Sim Racing Studio on, game on", r.Out);
         Assert.Contains("The motion link eased your rig to rest and closed.", r.Out);
         Assert.False(Running(pc, Bundle.SimHubProcess));
+    }
+
+    [Fact]
+    public void ALinkThatEndsMidGameNoLongerLightsTheProgram()
+    {
+        using var pc = Installed("srs");
+        pc.Edit(j => Procs(j).Add(Proc(Bundle.SrsProcess, 5000, Bundle.SrsApiPort)));
+        var r = Play(pc, () =>
+        {
+            using var game = new UdpClient();
+            for (var i = 0; i < 40; i++) { game.Send(Encoding.UTF8.GetBytes("{}"), 2, "127.0.0.1", GamePort); Thread.Sleep(100); }
+            // Killed, so it never says the game closed; the next watch sees it gone.
+            Process.Start("pkill", "-9 -f " + Bundle.BridgeProcess)!.WaitForExit();
+            Thread.Sleep(3000);
+        });
+        Assert.True(r.Code == 0, r.Out);
+        var on = r.Out.IndexOf("LIGHTS: Sim Racing Studio on, game on", StringComparison.Ordinal);
+        Assert.True(on >= 0 && r.Out.IndexOf("LIGHTS: Sim Racing Studio off, game on", on, StringComparison.Ordinal) > on, r.Out);
     }
 
     [Fact]

@@ -124,9 +124,14 @@ internal sealed partial class RealHost : IHost
         var lm = hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase);
         try
         {
-            using var root = RegistryKey.OpenBaseKey(lm ? RegistryHive.LocalMachine : RegistryHive.CurrentUser,
-                lm ? RegistryView.Registry64 : RegistryView.Default);
-            return root.OpenSubKey(key);
+            // 32-bit installers write HKLM's keys to its 32-bit view (WOW6432Node): looked at where
+            // the 64-bit view has no such key.
+            foreach (var view in lm ? new[] { RegistryView.Registry64, RegistryView.Registry32 } : [RegistryView.Default])
+            {
+                using var root = RegistryKey.OpenBaseKey(lm ? RegistryHive.LocalMachine : RegistryHive.CurrentUser, view);
+                if (root.OpenSubKey(key) is { } k) return k;
+            }
+            return null;
         }
         catch (Exception e) when (e is SecurityException or UnauthorizedAccessException or IOException || NoPlatform(e)) { return null; }
     }

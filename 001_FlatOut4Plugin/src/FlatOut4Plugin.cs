@@ -318,7 +318,7 @@ namespace FlatOut4Plugin
 				{
 					"enabled = true",
 					"ip = 127.0.0.1",
-					"port = 20777",
+					"port = " + dispatcher.GetConfigObject<Config>().Port,
 					"rate = 60",
 					"send_position = true",
 					"send_orientation = true",

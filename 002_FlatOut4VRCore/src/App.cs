@@ -50,7 +50,9 @@ internal sealed class App
     {
         // Facts are gathered first because the running-program check below needs the game and link
         // folders.
-        var facts = Locator.Gather(Host, Paths);
+        Facts facts;
+        try { facts = Locator.Gather(Host, Paths); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return new RunResult(2, FileInUse(e)); }
         TxJournal j;
         // A journal that cannot be read stops with code 6 and undoes nothing; the message points
         // to the backups folder instead.

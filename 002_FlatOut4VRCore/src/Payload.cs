@@ -74,7 +74,7 @@ internal sealed class Payload
         foreach (var (rel, hash, size) in ParseLock(System.Text.Encoding.ASCII.GetString(host.ReadAllBytes(Path.Combine(dir, "payload.lock")))))
         {
             var full = Path.Combine(dir, "payload", rel.Replace('/', Path.DirectorySeparatorChar));
-            p.files.Add(new PayloadFile { Rel = rel, Sha256 = hash, Size = size, Load = () => host.ReadAllBytes(full) });
+            p.files.Add(new PayloadFile { Rel = rel, Sha256 = hash, Size = size, Load = () => host.FileExists(full) ? host.ReadAllBytes(full) : null! });
         }
         return p;
     }

@@ -18,7 +18,7 @@ namespace FlatOut4Plugin.Tests
 				rig.Game.PatchGame();
 
 				string cfg = Path.Combine(dir, "Data", "flatout_telemetry.cfg");
-				Assert.Contains("port = 20777", File.ReadAllLines(cfg));
+				Assert.Contains("port = " + rig.Port, File.ReadAllLines(cfg));
 				Assert.Contains("notification Good: " + cfg, rig.Out.ToString());
 			}
 			finally { Directory.Delete(dir, true); }

@@ -64,6 +64,21 @@ public sealed class UndoTests
     }
 
     [Fact]
+    public void AFileInUseGives2AndKeepsTheJournal()
+    {
+        using var pc = Pc.Sample();
+        var target = StopMidway(pc, loseBackup: false);
+
+        (int Code, string Out) r;
+        using (File.Open(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            r = pc.Run("--recover");
+
+        Assert.True(r.Code == 2, r.Out);
+        Assert.Contains("is in use or could not be read", r.Out);
+        Assert.True(File.Exists(pc.PathOf("Users/pilot/AppData/Local/EVROVO/FlatOut4VR/journal.json")));
+    }
+
+    [Fact]
     public void AnUnreadableJournalGives6AndChangesNothing()
     {
         using var pc = Pc.Sample();

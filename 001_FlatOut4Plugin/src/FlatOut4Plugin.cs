@@ -289,7 +289,7 @@ namespace FlatOut4Plugin
 			{
 				string installPath = null;
 				// detect the running process first
-				foreach (var proc in Process.GetProcessesByName("Flatout"))
+				foreach (var proc in Process.GetProcessesByName(PROCESS_NAME))
 				{
 					// MainModule can throw for processes of another bitness or with access denied;
 					// such a process is skipped.

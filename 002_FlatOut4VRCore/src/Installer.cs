@@ -29,9 +29,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     public DownloadItem OxrmcItem => new()
     {
         Name = "OpenXR-MotionCompensation",
-        Url = "https://github.com/BuzzteeBear/OpenXR-MotionCompensation/releases/download/" +
-              "v0.3.10.0-beta/Install_OpenXR-MotionCompensation_0.3.10.0.exe",
-        FileName = "Install_OpenXR-MotionCompensation_0.3.10.0.exe",
+        Url = Bundle.OxrmcUrl,
+        FileName = Bundle.OxrmcFileName,
         Sha256 = Bundle.OxrmcHash(host),
         Size = Bundle.OxrmcInstallerSize(host),
     };
@@ -165,7 +164,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         var fromOxrmcBundle =
             f.OxrmcVersion is not null &&
             Version.TryParse(f.OxrmcVersion, out var ov) &&
-            ov == Version.Parse("0.3.10.0");
+            ov == Version.Parse(Bundle.OxrmcVersion);
         // The environment switch is checked first and overrides every other state. NeedOxrmc below
         // also stays false while it is set, even for a reinstall meant to restore the settings
         // file.
@@ -225,7 +224,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
 
         // Any build other than the tested one only adds a note; an unknown build (null) adds
         // nothing.
-        if (f.GameBuildId is not null && f.GameBuildId != "23589359")
+        if (f.GameBuildId is not null && f.GameBuildId != Bundle.TestedGameBuildId)
             p.Notes.Add("The game has updated since this package was tested. " +
                         "If motion stops working, look for a newer version of this package.");
 
@@ -320,7 +319,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     // substituted with the one matching the chosen motion program; every other
     // byte is shared. The substituted content is what gets hashed and recorded.
     private PayloadFile ContentFor(PayloadFile pf, string form) =>
-        pf.Rel == "oxrmc/FlatOut 4 VR.ini" && payload.Get(State.FormRel(form)) is { } b
+        pf.Rel == Bundle.OxrmcGameIniRel && payload.Get(State.FormRel(form)) is { } b
             ? b
             : pf;
 
@@ -429,16 +428,16 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                       (gl.Any(s => s.Action == FileAction.Replace) ? " The one already there is backed up and replaced." : "") +
                       " GameLink's own settings are never changed.");
         var br = plan.Writes.Where(s => s.File.Rel.StartsWith("bridge/", StringComparison.Ordinal)).ToList();
-        if (br.Any(s => s.File.Rel == "bridge/EVROVO-Telemetry-Bridge.exe"))
+        if (br.Any(s => s.File.Rel == Bundle.BridgeExeRel))
             lines.Add("Put the motion link (the EVROVO Telemetry Bridge, which sends " +
                       "the game's motion to Sim Racing Studio or SimHub) in " + paths.Bridge +
                       ". With Sim Racing Studio or SimHub chosen on the Play page, Play " +
                       "starts it out of sight once the game is running, and it closes by " +
                       "itself when the game closes.");
-        if (br.Any(s => s.File.Rel == "bridge/flatout4-tuning.cfg"))
-            lines.Add("Put its motion settings file (" + Path.GetFileName("bridge/flatout4-tuning.cfg") +
+        if (br.Any(s => s.File.Rel == Bundle.BridgeTuningRel))
+            lines.Add("Put its motion settings file (" + Path.GetFileName(Bundle.BridgeTuningRel) +
                       ") there too." +
-                      (br.Any(s => s.File.Rel == "bridge/flatout4-tuning.cfg" && s.Action == FileAction.Replace)
+                      (br.Any(s => s.File.Rel == Bundle.BridgeTuningRel && s.Action == FileAction.Replace)
                           ? " Your current one is backed up first." : ""));
         if (plan.Writes.Any(s => s.File.Rel.StartsWith("oxrmc/", StringComparison.Ordinal)))
             lines.Add(OxrmcLine +
@@ -460,7 +459,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         if (plan.NeedShortcuts)
             lines.Add("Put \"FlatOut 4 VR Motion\" on your desktop and in the Start menu.");
         if (plan.Writes.Any(s => s.File.Rel.StartsWith("docs/", StringComparison.Ordinal) ||
-                                 s.File.Rel == "EVROVO-EULA.txt") || plan.NeedSelfCopy)
+                                 s.File.Rel == Bundle.LicenseFile) || plan.NeedSelfCopy)
             lines.Add($"Copy this program, its manual and the license agreement to {paths.Install}.");
         // A plan whose only line is MotionLine and that has nothing to do counts as already
         // complete, not as a change.
@@ -612,8 +611,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     {
         // GameLink is checked only when this run writes into its folder; the game is checked
         // always.
-        var hit = gameLink && host.Processes("YawVR GameLink").Count > 0 ? "GameLink was started"
-                : host.Processes("Flatout").Count > 0 ? "The game was started" : null;
+        var hit = gameLink && host.Processes(Bundle.GameLinkProcess).Count > 0 ? "GameLink was started"
+                : host.Processes(Bundle.GameProcess).Count > 0 ? "The game was started" : null;
         if (hit is not null)
             throw new ApplyError(6, hit + " while this was installing, so it stopped. " +
                                     "Close it, then run this again.");

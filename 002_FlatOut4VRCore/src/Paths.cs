@@ -33,12 +33,12 @@ internal sealed class Paths
         p.SettingsDat = Path.Combine(p.GameLinkData, "settings.dat");
         p.GameLinkProfiles = Path.Combine(p.GameLinkData, "Profiles");
         p.OxrmcDir = Path.Combine(p.LocalAppData, "OpenXR-MotionCompensation");
-        p.OxrmcGameIni = Path.Combine(p.OxrmcDir, "FlatOut 4 VR.ini");
+        p.OxrmcGameIni = Path.Combine(p.OxrmcDir, Bundle.OxrmcGameIniName);
         p.OxrmcGlobalIni = Path.Combine(p.OxrmcDir, "OpenXR-MotionCompensation.ini");
         p.Install = Path.Combine(p.LocalAppData, "EVROVO", "FlatOut4VR");
-        p.InstalledExe = Path.Combine(p.Install, "FlatOut 4 VR Motion.exe");
+        p.InstalledExe = Path.Combine(p.Install, Bundle.ExeName);
         p.StateFile = Path.Combine(p.Install, "state.json");
-        p.License = Path.Combine(p.Install, "EVROVO-EULA.txt");
+        p.License = Path.Combine(p.Install, Bundle.LicenseFile);
         p.Downloads = Path.Combine(p.Install, "downloads");
         p.Backups = Path.Combine(p.Install, "backups");
         p.Logs = Path.Combine(p.Install, "logs");
@@ -48,15 +48,15 @@ internal sealed class Paths
         return p;
     }
 
-    public string DesktopLink => Path.Combine(Desktop, "FlatOut 4 VR Motion.lnk");
-    public string StartMenuLink => Path.Combine(StartMenu, "FlatOut 4 VR Motion.lnk");
-    public string StartMenuUninstallLink => Path.Combine(StartMenu, "FlatOut 4 VR Motion - Uninstall.lnk");
+    public string DesktopLink => Path.Combine(Desktop, Bundle.ShortcutName + ".lnk");
+    public string StartMenuLink => Path.Combine(StartMenu, Bundle.ShortcutName + ".lnk");
+    public string StartMenuUninstallLink => Path.Combine(StartMenu, Bundle.ShortcutName + " - Uninstall.lnk");
     public string Bridge => Path.Combine(Install, "bridge");
     /// <summary>
     /// GetFileName keeps only the last segment, so this is Bridge\EVROVO-Telemetry-Bridge.exe.
     /// </summary>
-    public string BridgeExe => Path.Combine(Bridge, Path.GetFileName("bridge/EVROVO-Telemetry-Bridge.exe"));
-    public string GameLinkProfile => Path.Combine(GameLinkProfiles, "FlatOut 4 VR.yawprofile");
+    public string BridgeExe => Path.Combine(Bridge, Path.GetFileName(Bundle.BridgeExeRel));
+    public string GameLinkProfile => Path.Combine(GameLinkProfiles, Bundle.GameLinkProfileName);
 
     /// <summary>Whether path lies inside root (full paths, case ignored as in Windows paths).</summary>
     public static bool Under(string? path, string? root)
@@ -66,7 +66,7 @@ internal sealed class Paths
         return Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
     }
 
-    public static bool IsOxrmcForm(string rel) => rel == "oxrmc/own-tracker/FlatOut 4 VR.ini";
+    public static bool IsOxrmcForm(string rel) => rel == Bundle.OxrmcOwnTrackerRel;
 
     /// <summary>Where one payload file belongs, or null if it should not land on disk.</summary>
     public string? TargetFor(string rel, string? gamePluginsDir, string gameDir)
@@ -83,7 +83,7 @@ internal sealed class Paths
         if (rel.StartsWith("oxrmc/", StringComparison.Ordinal)) return Path.Combine(OxrmcDir, Sub("oxrmc/"));
         // Docs land in the install root and keep any subfolders.
         if (rel.StartsWith("docs/", StringComparison.Ordinal)) return Path.Combine(Install, Sub("docs/"));
-        if (rel == "EVROVO-EULA.txt") return License;
+        if (rel == Bundle.LicenseFile) return License;
         // Any rel path not matched above has no destination.
         return null;
     }

@@ -120,7 +120,7 @@ internal sealed class Payload
 
     public PayloadFile? Get(string rel) => files.FirstOrDefault(f => f.Rel == rel);
 
-    public static bool IsTunable(string rel) => rel == "oxrmc/FlatOut 4 VR.ini" || rel == "bridge/flatout4-tuning.cfg";
+    public static bool IsTunable(string rel) => rel == Bundle.OxrmcGameIniRel || rel == Bundle.BridgeTuningRel;
 
     public IEnumerable<PayloadFile> Installable // everything that lands on the disk (excludes art/ and the OXRMC's own form)
         => files.Where(f => !f.Rel.StartsWith("art/", StringComparison.Ordinal) && !Paths.IsOxrmcForm(f.Rel));

@@ -24,9 +24,9 @@ namespace FlatOut4VR.Core
         // The motion programs that can drive a rig, with their process names.
         private static readonly (Motion, string)[] MotionPrograms =
         {
-            (Motion.GameLink, "YawVR GameLink"),
-            (Motion.SimHub, "SimHubWPF"),
-            (Motion.Srs, "simracingstudio"),
+            (Motion.GameLink, Bundle.GameLinkProcess),
+            (Motion.SimHub, Bundle.SimHubProcess),
+            (Motion.Srs, Bundle.SrsProcess),
         };
 
         // Closes every motion program that is running but is not the chosen one, and says so: two
@@ -78,7 +78,7 @@ namespace FlatOut4VR.Core
                 var asked = c.CloseMainWindow();
                 if (asked)
                 {
-                    var gave = host.Now.AddSeconds(5);
+                    var gave = host.Now.AddSeconds(CloseWaitS);
                     while (!c.HasExited && host.Now < gave) host.Sleep(250);
                 }
                 // HasExited is checked whether or not the ask worked, so a process that ended on
@@ -92,10 +92,10 @@ namespace FlatOut4VR.Core
                 // After Kill it waits up to 2 seconds in 250 ms steps, about 8 checks. A process
                 // still ending after that counts as not closed.
                 c.Kill();
-                var until = host.Now.AddSeconds(2);
+                var until = host.Now.AddSeconds(EndWaitS);
                 while (!c.HasExited && host.Now < until) host.Sleep(250);
                 log.Write("closed " + MotionChoice.Name(m) + " (" + p.Name + ", pid " + p.Pid + "): forced, "
-                    + (asked ? "it had not closed " + 5 + " s after its window was asked" : "it has no window to ask")
+                    + (asked ? "it had not closed " + CloseWaitS + " s after its window was asked" : "it has no window to ask")
                     + (c.HasExited ? ", so it was ended" : "; it could not be ended") + how);
                 return c.HasExited;
             }
@@ -181,7 +181,7 @@ namespace FlatOut4VR.Core
         public void PutOxrmcForm(State st, Motion motion, IUi ui)
         {
             // No record for the file means it is not installed, and nothing is done.
-            var rec = st.FileFor("oxrmc/FlatOut 4 VR.ini");
+            var rec = st.FileFor(Bundle.OxrmcGameIniRel);
             if (rec == null) return;
             var wanted = State.FormFor(motion);
             var inPlace = st.FormInPlace;
@@ -288,7 +288,7 @@ namespace FlatOut4VR.Core
             list.OrderByDescending(p => p.StartTime ?? DateTime.MinValue).ThenByDescending(p => p.Pid).FirstOrDefault();
 
         // The Sim Racing Studio port in use for this run; the standard port until Play reads the ports.
-        private int srsPort = 33001;
+        private int srsPort = Bundle.SrsApiPort;
 
         // Checks the setup, prepares the chosen motion program, starts GameLink and the game when they
         // are not running, starts the motion link when it is needed and no other bridge stands in its
@@ -324,7 +324,7 @@ namespace FlatOut4VR.Core
             if (!f.OxrmcReachesGame && ui != null) ui.Tell(OxrmcOffMessage);
             // An unknown build id (null) says nothing. Any other id gets the note, and Play goes
             // on.
-            if (f.GameBuildId != null && f.GameBuildId != "23589359" && ui != null)
+            if (f.GameBuildId != null && f.GameBuildId != Bundle.TestedGameBuildId && ui != null)
                 ui.Status("The game has updated since this package was tested. If motion stops working, look for a newer version of this package.");
 
             var game = Newest(f.Game);
@@ -421,9 +421,9 @@ namespace FlatOut4VR.Core
             {
                 if (ui != null) ui.Status("Starting GameLink...");
                 // Steam returns at once, so only WaitFor tells whether GameLink came up.
-                host.OpenUrl("steam://rungameid/3376270");
+                host.OpenUrl("steam://rungameid/" + Bundle.GameLinkAppId);
                 log.Write("started GameLink through Steam");
-                if (!WaitFor("YawVR GameLink", GameLinkWaitS, ui))
+                if (!WaitFor(Bundle.GameLinkProcess, GameLinkWaitS, ui))
                     return new RunResult(2, "GameLink did not start. Start it from Steam, then press Play again.");
                 // The chair prompt is skipped when auto-connect is on or the game already runs. An
                 // unknown auto-connect setting counts as off, and with no page the answer counts
@@ -435,18 +435,18 @@ namespace FlatOut4VR.Core
             if (game == null)
             {
                 if (ui != null) ui.Status("Starting FlatOut 4 VR... Put your headset on.");
-                host.OpenUrl("steam://rungameid/3844750");
-                log.Write("started the game through Steam (steam://rungameid/3844750)");
+                host.OpenUrl("steam://rungameid/" + Bundle.GameAppId);
+                log.Write("started the game through Steam (steam://rungameid/" + Bundle.GameAppId + ")");
                 var t = host.Now.AddSeconds(GameWaitS);
                 // Any process named Flatout counts. The newest one is then watched.
-                while (host.Processes("Flatout").Count == 0)
+                while (host.Processes(Bundle.GameProcess).Count == 0)
                 {
                     // Cancelling here gives code 2, unlike the 3 the chair prompt gives.
                     if (ui != null && ui.Cancelled) return new RunResult(2, "Cancelled.");
                     if (host.Now >= t) return new RunResult(2, "The game did not start within " + (GameWaitS / 60) + " minutes. Start it from Steam once to check it runs, then press Play again.");
                     host.Sleep(1000);
                 }
-                game = Newest(host.Processes("Flatout"));
+                game = Newest(host.Processes(Bundle.GameProcess));
             }
             log.Write("watching the game " + (game == null ? null : game.ToString()));
             // Only a definite true gives the warning. An unknown elevation (null) says nothing.
@@ -504,12 +504,12 @@ namespace FlatOut4VR.Core
             bool said = false;
             bool linkGone = false;
             // The watch follows the pid, not the name. A relaunch under a new pid ends this loop.
-            while (host.Processes("Flatout").Any(p => p.Pid == game.Pid))
+            while (host.Processes(Bundle.GameProcess).Any(p => p.Pid == game.Pid))
             {
                 bool driving = true;
-                var shared = host.ReadMapping("Local\\OXRMC_Status", 4);
+                var shared = host.ReadMapping(Bundle.OxrmcStatusMapping, 4);
                 // A mapping that is missing or shorter than 4 bytes counts as off.
-                bool mcOn = shared != null && shared.Length >= 4 && (BitConverter.ToInt32(shared, 0) & 4) != 0;
+                bool mcOn = shared != null && shared.Length >= 4 && (BitConverter.ToInt32(shared, 0) & Bundle.OxrmcActivatedBit) != 0;
                 if (ui != null) ui.Lights(LightName(motion), ProgramRunning(motion, link), driving, mcOn);
                 // Logged once per run, the first time it is seen on. Going off later is not
                 // logged.
@@ -563,12 +563,12 @@ namespace FlatOut4VR.Core
             if (link != null)
             {
                 // The link is given up to 6 seconds after the game closed to close by itself.
-                var restartBy = gameClosedAt.AddSeconds(6);
+                var restartBy = gameClosedAt.AddSeconds(LinkEndWaitS);
                 while (!link.Child.HasExited && host.Now < restartBy) host.Sleep(250);
                 // The exit code can be unknown here. It is logged as "unknown".
                 if (link.Child.HasExited)
                     log.Write("the motion link closed by itself (exit code " + (link.Child.ExitCode?.ToString() ?? "unknown") + ")");
-                else if (host.Processes("Flatout").Count == 0 && link.Idle)
+                else if (host.Processes(Bundle.GameProcess).Count == 0 && link.Idle)
                 {
                     // No game runs and the link sent nothing: it is ended here rather than left
                     // waiting for a game.
@@ -584,7 +584,7 @@ namespace FlatOut4VR.Core
                 if (eased) log.Write("the motion link eased the rig to rest and closed");
             }
             // Only the program the link feeds is looked for. It is never closed here.
-            bool startedLeft = host.Processes(motion == Motion.SimHub ? "SimHubWPF" : "simracingstudio").Count > 0;
+            bool startedLeft = host.Processes(motion == Motion.SimHub ? Bundle.SimHubProcess : Bundle.SrsProcess).Count > 0;
             return "Game closed."
                 + (eased ? " The motion link eased your rig to rest and closed." : "")
                 + (startedLeft ? " " + MotionChoice.Name(motion) + " is still running; it is yours to close." : "");
@@ -624,8 +624,8 @@ namespace FlatOut4VR.Core
                 case Motion.Srs: return SrsLightOn(link);
                 // Without a link, SimHub running is enough. With a link, packets must flow as
                 // well.
-                case Motion.SimHub: return host.Processes("SimHubWPF").Count > 0 && (link == null || link.PacketsFlowing(host.Now));
-                case Motion.GameLink: return host.Processes("YawVR GameLink").Count > 0;
+                case Motion.SimHub: return host.Processes(Bundle.SimHubProcess).Count > 0 && (link == null || link.PacketsFlowing(host.Now));
+                case Motion.GameLink: return host.Processes(Bundle.GameLinkProcess).Count > 0;
                 default: return null;
             }
         }
@@ -635,7 +635,7 @@ namespace FlatOut4VR.Core
         private bool SrsLightOn(MotionLink link)
         {
             if (link == null || !link.PacketsFlowing(host.Now)) return false;
-            var srs = new HashSet<int>(host.Processes("simracingstudio").Select(p => p.Pid));
+            var srs = new HashSet<int>(host.Processes(Bundle.SrsProcess).Select(p => p.Pid));
             // Both must hold: a listener on the port that is not a Sim Racing Studio process does
             // not light it.
             return srs.Count > 0 && host.UdpListenerPids(srsPort).Any(srs.Contains);

@@ -197,12 +197,12 @@ internal sealed class App
         string mode = "check";
         // The inner run sets the mode as it goes; a failure before any job is chosen still passes
         // "check" to Flush.
-        int code = RunHeadlessInner(ui, delegating, out mode);
+        int code = RunHeadlessInner(ui, PrintAndLog, out mode);
         Log.Write($"exit code {code}");
         // A dry run writes no log file, so it stays read only.
         if (!Opt.DryRun) Log.Flush(Paths, mode);
         return code;
-        void delegating(string s)
+        void PrintAndLog(string s)
         {
             print(s);
             // The machine line is for programs reading the output, not for the log.

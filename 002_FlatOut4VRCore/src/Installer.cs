@@ -741,15 +741,15 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
 
             if (plan.NeedOxrmc)
                 EnsureDir(paths.Downloads);
-            var dlreal = new Downloader(host, paths, log);
+            var downloader = new Downloader(host, paths, log);
             string? oxrmcExe = null;
-            if (plan.NeedOxrmc) oxrmcExe = Obtain(dlreal, OxrmcItem, opt.OxrmcInstaller, ui);
+            if (plan.NeedOxrmc) oxrmcExe = Obtain(downloader, OxrmcItem, opt.OxrmcInstaller, ui);
 
             // Run the OpenXR-MotionCompensation installer before the package's
             // own files are written, and note whether this package installed it
             if (plan.NeedOxrmc)
             {
-                RunOxrmcInstaller(dlreal, oxrmcExe!, ui);
+                RunOxrmcInstaller(downloader, oxrmcExe!, ui);
                 // Set to true only when no version was present before. Once true it stays true
                 // over later runs.
                 state.OxrmcInstalledByUs = state.OxrmcInstalledByUs || facts.OxrmcVersion is null;
@@ -786,9 +786,9 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                 });
             }
             // the game's other form of its motion-compensation file, on Reset
-            foreach (var dl in plan.KeptFormsOut)
-                if (host.FileExists(dl))
-                    RemoveFile(dl, "your own changes to a form of this game's motion-compensation file " +
+            foreach (var keptForm in plan.KeptFormsOut)
+                if (host.FileExists(keptForm))
+                    RemoveFile(keptForm, "your own changes to a form of this game's motion-compensation file " +
                         "(Reset to the standard settings)");
             // updated records for anything moved since the last install, before
             // Play or Uninstall walks the list
@@ -961,10 +961,10 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         if (ui is not null)
             ui.Status("Installing OpenXR-MotionCompensation: " + OxrmcInstallerSteps);
 
-        var log3 = Path.Combine(paths.Logs, "oxrmc-install-" + host.Now.ToString("yyyyMMdd-HHmmss", Inv) + ".log");
+        var installerLog = Path.Combine(paths.Logs, "oxrmc-install-" + host.Now.ToString("yyyyMMdd-HHmmss", Inv) + ".log");
         EnsureDir(paths.Logs);
         StillThePinnedFile(dl, OxrmcItem, exe);
-        var code = host.RunShellAndWait(exe, "/SP- /NORESTART /LOG=\"" + log3 + "\"");
+        var code = host.RunShellAndWait(exe, "/SP- /NORESTART /LOG=\"" + installerLog + "\"");
         log.Write("OpenXR-MotionCompensation installer exit code " + code);
         // The code treats -1223 as permission having been refused and reports it apart from the
         // installer's own codes.

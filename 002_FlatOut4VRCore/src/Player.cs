@@ -78,8 +78,8 @@ namespace FlatOut4VR.Core
                 var asked = c.CloseMainWindow();
                 if (asked)
                 {
-                    var gave = host.Now.AddSeconds(CloseWaitS);
-                    while (!c.HasExited && host.Now < gave) host.Sleep(250);
+                    var closeBy = host.Now.AddSeconds(CloseWaitS);
+                    while (!c.HasExited && host.Now < closeBy) host.Sleep(250);
                 }
                 // HasExited is checked whether or not the ask worked, so a process that ended on
                 // its own is not killed.
@@ -188,9 +188,9 @@ namespace FlatOut4VR.Core
             // When the file is already in the wanted form, the file, the kept copies and the
             // record are all left untouched.
             if (wanted == inPlace) return;
-            var target = payload.Get(State.FormRel(wanted));
+            var stock = payload.Get(State.FormRel(wanted));
             // When the payload has no stock file for the wanted form, nothing is changed.
-            if (target == null) return;
+            if (stock == null) return;
             try
             {
                 // A missing target reads as null: there is nothing of the pilot's to keep, and the
@@ -200,10 +200,10 @@ namespace FlatOut4VR.Core
                 var wantedKept = KeptForm(paths, wanted);
                 // Only these two stock forms count as unchanged. Any other content is taken as the
                 // pilot's own edits.
-                var whats = new[] { "gamelink", "own" };
+                var stockForms = new[] { "gamelink", "own" };
                 // The whole file is compared by SHA-256, so any edit, even to whitespace, makes
                 // the content the pilot's.
-                if (cur != null && !whats.Any(fm => payload.Get(State.FormRel(fm))?.Sha256 == Hash.Sha256(cur)))
+                if (cur != null && !stockForms.Any(fm => payload.Get(State.FormRel(fm))?.Sha256 == Hash.Sha256(cur)))
                 {
                     // The pilot's edits are kept before the target is overwritten. If writing the
                     // target then fails, the edits are already saved.
@@ -216,14 +216,14 @@ namespace FlatOut4VR.Core
                 // A kept copy of the wanted form is given back in place of the stock file. It is
                 // then deleted, so it is given back only once.
                 var back = host.FileExists(wantedKept);
-                byte[] data = back ? host.ReadAllBytes(wantedKept) : target.Bytes();
+                byte[] data = back ? host.ReadAllBytes(wantedKept) : stock.Bytes();
                 WriteWhole(rec.Target, data);
                 // The kept copy is deleted only after the target was written. If that write
                 // throws, the copy is still there for the next try.
                 if (back) host.DeleteFile(wantedKept);
                 // The record and the form are saved only after the file is in place. A failed
                 // write leaves the saved record on the old form.
-                rec.Sha256 = target.Sha256;
+                rec.Sha256 = stock.Sha256;
                 st.OxrmcForm = wanted;
                 st.Save(host, paths);
                 log.Write("motion compensation: this game's file is now in the " + wanted + " form for "
@@ -524,11 +524,11 @@ namespace FlatOut4VR.Core
                     linkGone = true;
                     // An unknown exit code (null) is logged as "unknown" and said as "stopped",
                     // not "could not start".
-                    var failed = link.Child.ExitCode;
+                    var exitCode = link.Child.ExitCode;
                     var last = link.LastEvent;
-                    log.Write("the motion link ended while the game runs (exit code " + (failed?.ToString() ?? "unknown") + ")");
+                    log.Write("the motion link ended while the game runs (exit code " + (exitCode?.ToString() ?? "unknown") + ")");
                     if (ui != null)
-                        ui.Tell(((failed == 2 || failed == 3) ? "The motion link could not start" : "The motion link stopped")
+                        ui.Tell(((exitCode == 2 || exitCode == 3) ? "The motion link could not start" : "The motion link stopped")
                             + (string.IsNullOrEmpty(last) ? "." : ": " + last.TrimEnd('.') + ".")
                             + " VR and the game go on without motion from " + MotionChoice.Name(motion) + ".");
                 }
@@ -563,8 +563,8 @@ namespace FlatOut4VR.Core
             if (link != null)
             {
                 // The link is given up to 6 seconds after the game closed to close by itself.
-                var restartBy = gameClosedAt.AddSeconds(LinkEndWaitS);
-                while (!link.Child.HasExited && host.Now < restartBy) host.Sleep(250);
+                var closeBy = gameClosedAt.AddSeconds(LinkEndWaitS);
+                while (!link.Child.HasExited && host.Now < closeBy) host.Sleep(250);
                 // The exit code can be unknown here. It is logged as "unknown".
                 if (link.Child.HasExited)
                     log.Write("the motion link closed by itself (exit code " + (link.Child.ExitCode?.ToString() ?? "unknown") + ")");

@@ -57,7 +57,7 @@ internal sealed class App
         // A journal that cannot be read stops with code 6 and undoes nothing; the message points
         // to the backups folder instead.
         try { j = TxJournal.Load(Host, Paths, Log); }
-        catch (System.IO.InvalidDataException e) { return new RunResult(6, e.Message + $" Your saved copies are in {Paths.Backups}."); }
+        catch (InvalidDataException e) { return new RunResult(6, e.Message + $" Your saved copies are in {Paths.Backups}."); }
         // The check is told whether any undo step lies under a game-link folder, so only a
         // rollback that touches those folders waits for that program.
         var blocked = Installer.Running(facts, j.Steps.Any(s => TouchesGameLink(s.Target, facts)));
@@ -90,7 +90,7 @@ internal sealed class App
         char sep = Path.DirectorySeparatorChar;
         bool Under(string? root) => root is not null && path is not null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
         try { return Under(Paths.GameLinkData) || Under(f.GamePluginsDir) || Under(f.GameLinkDir); }
-        catch (Exception e) when (e is ArgumentException or System.NotSupportedException or PathTooLongException) { return true; }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return true; }
     }
 
     /// <summary>A file this program needs could not be read - closed, in use, or denied - and the
@@ -194,10 +194,9 @@ internal sealed class App
     /// </summary>
     public int RunHeadless(IUi? ui, Action<string> print)
     {
-        string mode = "check";
         // The inner run sets the mode as it goes; a failure before any job is chosen still passes
         // "check" to Flush.
-        int code = RunHeadlessInner(ui, PrintAndLog, out mode);
+        int code = RunHeadlessInner(ui, PrintAndLog, out string mode);
         Log.Write($"exit code {code}");
         // A dry run writes no log file, so it stays read only.
         if (!Opt.DryRun) Log.Flush(Paths, mode);
@@ -220,7 +219,7 @@ internal sealed class App
             {
                 // A test run must not put real files back.
                 print("PLAN: " + PendingExplained);
-                print($"MESSAGE: Run this without --dry-run to put those files back first.");
+                print("MESSAGE: Run this without --dry-run to put those files back first.");
                 return 0;
             }
             mode = "recover";

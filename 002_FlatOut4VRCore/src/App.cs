@@ -87,8 +87,7 @@ internal sealed class App
     {
         // The trailing separator keeps "C:\Game" from matching "C:\GameData"; case is ignored as
         // in Windows paths.
-        char sep = Path.DirectorySeparatorChar;
-        bool Under(string? root) => root is not null && path is not null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
+        bool Under(string? root) => Paths.Under(path, root);
         try { return Under(Paths.GameLinkData) || Under(f.GamePluginsDir) || Under(f.GameLinkDir); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return true; }
     }
